@@ -424,7 +424,7 @@ internal static class PatchEngineTests
             // whole.
             Check("game start requests manifest-required Windows elevation and preserves arguments",
                 start.UseShellExecute && start.Verb == "runas" && start.WorkingDirectory == @"C:\Game Folder" &&
-                start.FileName == @"C:\Game Folder\Raiderz_mc.exe" &&
+                start.FileName == @"C:\Game Folder\Belnoto_mc.exe" &&
                 start.ArgumentList.Contains("203.0.113.10") && start.ArgumentList.Contains("-ingamelogin"));
 
             string self = Path.Combine(root, "self-update");

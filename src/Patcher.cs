@@ -95,6 +95,10 @@ public sealed class PatchEngine : IDisposable
     public string MetadataPath(string relative) =>
         GuardPath(state, relative.StartsWith(".zenralor/", StringComparison.OrdinalIgnoreCase) ? relative[".zenralor/".Length..] : relative);
 
+    /// <summary>
+    /// What the state folder already holds is kept: a helper relocated from the old folder runs from
+    /// its copy there, and that running file can't be overwritten.
+    /// </summary>
     public void MigrateLegacyState()
     {
         string legacy = GamePath(".zenralor");
@@ -103,7 +107,7 @@ public sealed class PatchEngine : IDisposable
         {
             string target = GuardPath(state, Path.GetRelativePath(legacy, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Move(file, target, true);
+            if (!File.Exists(target)) File.Move(file, target);
         }
         Directory.Delete(legacy, true);
     }

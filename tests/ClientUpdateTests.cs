@@ -123,8 +123,15 @@ public sealed class ClientUpdateTests : IDisposable
         feed.Publish(1, [file]);
         Directory.CreateDirectory(Path.Combine(game, ".zenralor", "cache"));
         File.WriteAllBytes(Path.Combine(game, ".zenralor", "cache", file.Sha256 + ".bin.part"), large[..12_345]);
+        // A helper relocated from the old folder runs from its copy in the state folder, which stays.
+        string running = Path.Combine(PatchEngine.StateDirectoryFor(game), "launcher-update", "launcher.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(running)!);
+        File.WriteAllText(running, "running");
+        Directory.CreateDirectory(Path.Combine(game, ".zenralor", "launcher-update"));
+        File.WriteAllText(Path.Combine(game, ".zenralor", "launcher-update", "launcher.exe"), "legacy");
         using PatchEngine engine = feed.Engine(game);
         Assert.False(Directory.Exists(Path.Combine(game, ".zenralor")));
+        Assert.Equal("running", File.ReadAllText(running));
 
         PatchResult result = await engine.ApplyFeed(feed.Uri);
         Assert.Equal((12_345L, large.Length - 12_345L), (feed.RangeFrom, result.DownloadBytes));
