@@ -184,7 +184,7 @@ public partial class MainWindow : Window
     static void Log(Exception ex)
     {
         try { File.AppendAllText(Path.Combine(AppContext.BaseDirectory, "zenralor-launcher.log"), $"{DateTime.UtcNow:O} {ex}{Environment.NewLine}"); }
-        catch (IOException) { /* logging must never damage the launcher */ }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* logging must never damage the launcher */ }
     }
     void Minimize(object s, RoutedEventArgs e) => WindowState = WindowState.Minimized;
     void CloseWindow(object s, RoutedEventArgs e) => Close();

@@ -113,7 +113,7 @@ internal static class PatchEngineTests
                     ctx.Response.ContentLength64 = body.Length;
                     await ctx.Response.OutputStream.WriteAsync(body);
                 }
-                catch (IOException) { }
+                catch (Exception e) when (e is IOException or HttpListenerException) { }
                 finally { ctx.Response.Close(); }
             }
         }
