@@ -1,7 +1,4 @@
-using System.Runtime.CompilerServices;
 using System.IO;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Windows;
 namespace Zenralor.Launcher;

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Buffers;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -7,8 +5,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Web;
 namespace Zenralor.Launcher;
 
 public record PatchFile(string Path, long Size, string Sha256, string Url);

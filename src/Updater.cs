@@ -1,10 +1,5 @@
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows;
 
 namespace Zenralor.Launcher;
 
