@@ -62,7 +62,7 @@ public partial class MainWindow : Window
         cancellation = new CancellationTokenSource();
         try
         {
-            using PatchEngine engine = new(folder, verifyExisting: true);
+            using PatchEngine engine = new(folder, migrateLegacyState: true);
             StatusTitle.Text = "Checking for updates";
             StatusDetail.Text = "Retrieving signed version information …";
             // The manifest is fetched once and passed to both steps below, so the launcher check

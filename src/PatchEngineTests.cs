@@ -557,9 +557,9 @@ internal static class PatchEngineTests
             PublishSelfUpdate(launcherPackage);
             // A bit is flipped in the decoded signature and it is re-encoded. The text stays
             // well-formed base64 of the same length, so only verification can fail.
-            byte[] payload = Convert.FromBase64String(System.Text.Encoding.ASCII.GetString(signature));
-            payload[0] ^= 1;
-            signature = System.Text.Encoding.ASCII.GetBytes(Convert.ToBase64String(payload));
+            byte[] decodedSignature = Convert.FromBase64String(System.Text.Encoding.ASCII.GetString(signature));
+            decodedSignature[0] ^= 1;
+            signature = System.Text.Encoding.ASCII.GetBytes(Convert.ToBase64String(decodedSignature));
             bool signatureRejected = false;
             using (PatchEngine untrusted = new(self, key, allowInsecurePublisher: true))
             {

@@ -48,9 +48,9 @@ public sealed class PatchEngine : IDisposable
 
     /// <summary>
     /// A null key means the built-in publisher key. allowInsecurePublisher lets a plain-http feed
-    /// through (the self-check's loopback feed). verifyExisting brings the old in-client state over.
+    /// through (the self-check's loopback feed). migrateLegacyState brings the old in-client state over.
     /// </summary>
-    public PatchEngine(string gameFolder, RSA? publisherKey = null, bool allowInsecurePublisher = false, bool verifyExisting = true)
+    public PatchEngine(string gameFolder, RSA? publisherKey = null, bool allowInsecurePublisher = false, bool migrateLegacyState = true)
     {
         game = Path.GetFullPath(gameFolder);
         state = StateDirectoryFor(gameFolder);
@@ -58,7 +58,7 @@ public sealed class PatchEngine : IDisposable
         ownsKey = publisherKey == null;
         key = publisherKey ?? LoadPublicKey();
         this.allowInsecurePublisher = allowInsecurePublisher;
-        if (verifyExisting) MigrateLegacyState();
+        if (migrateLegacyState) MigrateLegacyState();
     }
 
     public void Dispose()
