@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace Zenralor.Launcher;
 
-/// <summary>Patch-Fortschritt für die Launcher-UI.</summary>
+/// <summary>Patch progress for the launcher window.</summary>
 public record PatchProgress(string Title, string Detail, double Percent);
 
 /// <summary>
