@@ -425,7 +425,7 @@ internal static class PatchEngineTests
             Check("game start requests manifest-required Windows elevation and preserves arguments",
                 start.UseShellExecute && start.Verb == "runas" && start.WorkingDirectory == @"C:\Game Folder" &&
                 start.FileName == @"C:\Game Folder\Belnoto_mc.exe" &&
-                start.ArgumentList.Contains("203.0.113.10") && start.ArgumentList.Contains("-ingamelogin"));
+                start.ArgumentList.Contains(MainWindow.GameHost) && start.ArgumentList.Contains("-ingamelogin"));
 
             string self = Path.Combine(root, "self-update");
             Directory.CreateDirectory(self);
