@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             StatusTitle.Text = "Your client is up to date";
             StatusDetail.Text = result.Changed == 0 && result.Removed == 0 ? "No new files needed." :
                 $"{result.Changed} updated · {result.Removed} removed · {result.DownloadBytes / 1048576.0:0.0} MB downloaded";
-            BuildLabel.Text = "VERSION " + result.Release.ToString();
+            BuildLabel.Text = "VERSION " + result.Release;
             Progress.Value = 100; Percent.Text = "100 %";
             // Play is enabled only when the game executable exists after patching.
             PlayButton.IsEnabled = File.Exists(Path.Combine(folder, "Belnoto_mc.exe"));

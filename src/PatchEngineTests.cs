@@ -166,7 +166,7 @@ internal static class PatchEngineTests
 
                 Check("launcher receipts and work files stay outside the game directory",
                     !Directory.Exists(Path.Combine(root, ".zenralor")) && File.Exists(StateFile(root, "last-manifest.json")) &&
-                    !(StateFile(root, "last-manifest.json")).StartsWith(root, StringComparison.OrdinalIgnoreCase));
+                    !StateFile(root, "last-manifest.json").StartsWith(root, StringComparison.OrdinalIgnoreCase));
                 Check("successful patches discard downloaded blobs and transaction copies",
                     !Directory.EnumerateFileSystemEntries(StateFile(root, "cache")).Any() &&
                     !Directory.EnumerateFileSystemEntries(StateFile(root, "transactions")).Any());
@@ -497,14 +497,14 @@ internal static class PatchEngineTests
             bool restarted = false;
             // The callback gets the installed path. restarted records whether it already held the
             // new launcher when the restart was requested.
-            string? backup = await LauncherUpdater.InstallVerified(stage, uri, key, new Version(2, 3, 0), file =>
+            string backup = await LauncherUpdater.InstallVerified(stage, uri, key, new Version(2, 3, 0), file =>
                 restarted = File.ReadAllText(file) == "new-verified-launcher");
             Check("verified self update replaces launcher and retains recovery backup",
-                restarted && File.ReadAllText(targetLauncher) == "new-verified-launcher" && File.ReadAllText(backup!) == "old-launcher");
+                restarted && File.ReadAllText(targetLauncher) == "new-verified-launcher" && File.ReadAllText(backup) == "old-launcher");
             Check("self update stages and retains its one recovery backup outside the client",
                 !Directory.Exists(Path.Combine(self, ".zenralor")) &&
                 !stage.Binary.StartsWith(self, StringComparison.OrdinalIgnoreCase) &&
-                !backup!.StartsWith(self, StringComparison.OrdinalIgnoreCase));
+                !backup.StartsWith(self, StringComparison.OrdinalIgnoreCase));
 
             await File.WriteAllTextAsync(targetLauncher, "old-launcher");
             // FileShare.Read blocks writing and deleting the executable until the delayed task
